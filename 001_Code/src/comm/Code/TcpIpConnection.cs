@@ -78,7 +78,15 @@ namespace Cardinal.Io
             }
         }
 
+        // Disconnect() waits for the data in hand, and after it there is nothing left to receive
         private void OnReceivedData(IAsyncResult ar)
+        {
+            lock (_internalBuffer)
+                if (_isConnected)
+                    ReceiveData(ar);
+        }
+
+        private void ReceiveData(IAsyncResult ar)
         {
             SocketError err;
             int recBytes = _sock.EndReceive(ar, out err);
@@ -271,6 +279,7 @@ namespace Cardinal.Io
             {
                 if (_sock != null && _sock.Connected)
                 {
+                    lock (_internalBuffer) _isConnected = false;
                     _sock.Shutdown(SocketShutdown.Both);
                     _sock.BeginDisconnect(false, OnDisconnect, null);
                 }
