@@ -42,8 +42,8 @@ namespace Cardinal.Io.Tests
             // event end to polling end
             byEvent.WriteData(Encoding.ASCII.GetBytes("xpingx"), 1, 4);
             byte[] small = new byte[3];
-            int read;
-            while ((read = byPoll.ReadData(ref small, 0)) == 0)
+            int read = 0;
+            for (int i = 0; i < 40 && (read = byPoll.ReadData(ref small, 0)) == 0; i++)
                 Thread.Sleep(50);
             Assert.Equal(-1, read);
             byte[] buffer = new byte[16];

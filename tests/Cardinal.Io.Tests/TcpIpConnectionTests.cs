@@ -35,8 +35,8 @@ namespace Cardinal.Io.Tests
             // data to the polling end: -1 for a buffer that is too small, the data on the next call
             client.WriteData(Encoding.ASCII.GetBytes("xhellox"), 1, 5);
             byte[] small = new byte[6];
-            int read;
-            while ((read = server.ReadData(ref small, 2)) == 0)
+            int read = 0;
+            for (int i = 0; i < 40 && (read = server.ReadData(ref small, 2)) == 0; i++)
                 Thread.Sleep(50);
             Assert.Equal(-1, read);
             byte[] buffer = new byte[16];

@@ -230,6 +230,7 @@ namespace Cardinal.Io
 
                 // make sure the routine has time to finish
                 System.Threading.Thread.Sleep(200);
+                byteRead = _bytesRead;
 
                 // Make sure we passed it a big enough buffer
                 bool flag = dataBuffer.Length >= (start + byteRead);
