@@ -41,14 +41,7 @@ namespace Cardinal.Io.Tests
 
             // event end to polling end
             byEvent.WriteData(Encoding.ASCII.GetBytes("xpingx"), 1, 4);
-            byte[] small = new byte[3];
-            int read = 0;
-            for (int i = 0; i < 40 && (read = byPoll.ReadData(ref small, 0)) == 0; i++)
-                Thread.Sleep(50);
-            Assert.Equal(-1, read);
-            byte[] buffer = new byte[16];
-            Assert.Equal(4, byPoll.ReadData(ref buffer, 2));
-            Assert.Equal("ping", Encoding.ASCII.GetString(buffer, 2, 4));
+            Assert.Equal("ping", Polling.Read(byPoll, 4));
 
             // polling end to event end
             ManualResetEvent got = new ManualResetEvent(false);

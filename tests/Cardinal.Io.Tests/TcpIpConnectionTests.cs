@@ -34,14 +34,8 @@ namespace Cardinal.Io.Tests
 
             // data to the polling end: -1 for a buffer that is too small, the data on the next call
             client.WriteData(Encoding.ASCII.GetBytes("xhellox"), 1, 5);
-            byte[] small = new byte[6];
-            int read = 0;
-            for (int i = 0; i < 40 && (read = server.ReadData(ref small, 2)) == 0; i++)
-                Thread.Sleep(50);
-            Assert.Equal(-1, read);
+            Assert.Equal("hello", Polling.Read(server, 5));
             byte[] buffer = new byte[16];
-            Assert.Equal(5, server.ReadData(ref buffer, 0));
-            Assert.Equal("hello", Encoding.ASCII.GetString(buffer, 0, 5));
             Assert.Equal(0, server.ReadData(ref buffer, 0));
 
             // data to the event end
