@@ -39,8 +39,9 @@ namespace Cardinal.Io.Tests
             Assert.True(byEvent.Connect());
             Assert.True(byPoll.Connect());
 
-            // event end to polling end
-            byEvent.WriteData(Encoding.ASCII.GetBytes("xpingx"), 1, 4);
+            // event end to polling end, a write right after another
+            byEvent.WriteData(Encoding.ASCII.GetBytes("xpingx"), 1, 2);
+            byEvent.WriteData(Encoding.ASCII.GetBytes("xpingx"), 3, 2);
             Assert.Equal("ping", Polling.Read(byPoll, 4));
 
             // polling end to event end

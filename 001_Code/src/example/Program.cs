@@ -34,6 +34,11 @@ namespace Example
                 tcp.Connect();
                 done.WaitOne(5000);
                 done.Reset();
+                if (!tcp.Connected)
+                {
+                    Console.WriteLine("not connected to " + tcp.Name);
+                    return 1;
+                }
                 cnxn = tcp;
             }
             else

@@ -15,6 +15,7 @@ namespace Cardinal.Io
         private byte[] _sendBuffer;                                         // Data to be sent
         private int _bytesRead;                                             // the number of bytes actually read in
         private bool _dataToSend;                                           // if there is data to send
+        private readonly object _sendLock = new object();                   // guards the send buffer and its flag
         private bool _pollOnly;                                             // Poll for data?
         private bool _okToRun;                                              // flag for running or not
         private EventWaitHandle _okToRead;                                  // waiting until we can read
@@ -76,8 +77,10 @@ namespace Cardinal.Io
                 
                 if (flag)
                 {
-                    _sp.Write(_sendBuffer, 0, _sendBuffer.Length);
-                    _dataToSend = false;
+                    // take the buffer, so that a WriteData from now on is sent on the next pass
+                    byte[] sendBuffer;
+                    lock (_sendLock) { sendBuffer = _sendBuffer; _dataToSend = false; }
+                    _sp.Write(sendBuffer, 0, sendBuffer.Length);
                 }
 
                 // if nothing to do, yield to avoid chewing up the CPU
@@ -265,13 +268,19 @@ namespace Cardinal.Io
         {
             try
             {
-                _sendBuffer = new byte[length];
-
-                for (int i = 0; i < length; i++)
+                lock (_sendLock)
                 {
-                    _sendBuffer[i] = data[start + i];
+                    // keep what is still waiting to be sent in front of the new data
+                    byte[] waiting = _dataToSend ? _sendBuffer : new byte[0];
+                    _sendBuffer = new byte[waiting.Length + length];
+                    waiting.CopyTo(_sendBuffer, 0);
+
+                    for (int i = 0; i < length; i++)
+                    {
+                        _sendBuffer[waiting.Length + i] = data[start + i];
+                    }
+                    _dataToSend = true;
                 }
-                _dataToSend = true;
             }
             catch (Exception wdata_e)
             {

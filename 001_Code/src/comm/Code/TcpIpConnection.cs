@@ -55,7 +55,18 @@ namespace Cardinal.Io
         // Socket routines
         private void OnConnected(IAsyncResult ar)
         {
-            _sock.EndConnect(ar);
+            try
+            {
+                _sock.EndConnect(ar);
+            }
+            catch (SocketException)
+            {
+                // refused or timed out: Connect() makes a new socket for the next try
+                _sock.Close();
+                _sock = null;
+                return;
+            }
+
             if (_sock.Connected)
             {
                 _isConnected = true;
@@ -136,7 +147,14 @@ namespace Cardinal.Io
 
         private void OnSendData(IAsyncResult ar)
         {
-            int res = _sock.EndSend(ar);
+            try
+            {
+                int res = _sock.EndSend(ar);
+            }
+            catch (Exception)
+            {
+                // the connection is gone: the receive side reports it as a disconnect
+            }
         }
 
 
@@ -277,10 +295,10 @@ namespace Cardinal.Io
         {
             try
             {
-                if (_sock != null && _sock.Connected)
+                if (_sock != null && _isConnected)
                 {
                     lock (_internalBuffer) _isConnected = false;
-                    _sock.Shutdown(SocketShutdown.Both);
+                    if (_sock.Connected) _sock.Shutdown(SocketShutdown.Both);
                     _sock.BeginDisconnect(false, OnDisconnect, null);
                 }
             }
@@ -292,36 +310,40 @@ namespace Cardinal.Io
 
         public Int32 ReadData(ref byte[] dataBuffer, int start)
         {
-            Int32 byteRead = _bytesRead;
+            // the receive callback adds to the buffer under the same lock
+            lock (_internalBuffer)
+            {
+                Int32 byteRead = _bytesRead;
             
-            try
-            {
-                // Make sure we passed it a big enough buffer
-                bool flag = dataBuffer.Length >= (start + _bytesRead);
+                try
+                {
+                    // Make sure we passed it a big enough buffer
+                    bool flag = dataBuffer.Length >= (start + _bytesRead);
 
-                // if not flag the calling routine didn't pass a big enough buffer
-                if (!flag)
-                {
-                    byteRead = -1;
-                }
-                else 
-                {
-                    // give the data to the calling program
-                    for (int i = 0; i < _bytesRead; i++)
+                    // if not flag the calling routine didn't pass a big enough buffer
+                    if (!flag)
                     {
-                        dataBuffer[start + i] = _completeBuffer[i];
+                        byteRead = -1;
                     }
+                    else 
+                    {
+                        // give the data to the calling program
+                        for (int i = 0; i < _bytesRead; i++)
+                        {
+                            dataBuffer[start + i] = _completeBuffer[i];
+                        }
 
-                    // reset the read buffer for future data
-                    _bytesRead = 0;
+                        // reset the read buffer for future data
+                        _bytesRead = 0;
+                    }
                 }
-            }
-            catch (Exception rdata_e) 
-            {
-                throw new Exception("Error in CdTcpIpConnection.ReadData", rdata_e);
-            }
+                catch (Exception rdata_e) 
+                {
+                    throw new Exception("Error in CdTcpIpConnection.ReadData", rdata_e);
+                }
 
-            return byteRead;
+                return byteRead;
+            }
         }
 
         public void WriteData(byte[] data, int start, int length)
