@@ -38,18 +38,13 @@ namespace Cardinal.Io
         /// </summary>
         public void SerialRoutine()
         {
-            bool flag;
-
             // loop until told to stop
             while (_okToRun)
             {
                 // read data if we are clear to read
-                flag = _sp.IsOpen;
-                flag = flag && (_sp.BytesToRead > 0);
-                if (flag)
+                if (_sp.IsOpen && _sp.BytesToRead > 0)
                 {
-                    flag = _okToRead.WaitOne(50, false);
-                    if (flag)
+                    if (_okToRead.WaitOne(50, false))
                     {
                         int available = _sp.BytesToRead;
 
@@ -60,9 +55,8 @@ namespace Cardinal.Io
                         }
 
                         _bytesRead += _sp.Read(_internalBuffer, _bytesRead, available);
-                        flag = _pollOnly;
 
-                        if (!flag)
+                        if (!_pollOnly)
                         {
                             DataReceivedEventArgs e = new DataReceivedEventArgs(_internalBuffer, _bytesRead);
                             _syncContext.Post(OnNotifyDataReceived, e);
@@ -72,10 +66,7 @@ namespace Cardinal.Io
                 }
 
                 // send some data if we need to
-                flag = _sp.IsOpen;
-                flag = flag && _dataToSend;
-                
-                if (flag)
+                if (_sp.IsOpen && _dataToSend)
                 {
                     // take the buffer, so that a WriteData from now on is sent on the next pass
                     byte[] sendBuffer;
@@ -198,14 +189,12 @@ namespace Cardinal.Io
         {
             try
             {
-                bool flag = !_sp.IsOpen;
-                if (!flag)
+                if (_sp.IsOpen)
                 {
                     // shutdown the serial port thread
                     _okToRun = false;
 
-                    flag = _serialRoutineThread.Join(2000);
-                    if (!flag)
+                    if (!_serialRoutineThread.Join(2000))
                     {
                         _serialRoutineThread.Abort();
                     }
@@ -290,18 +279,14 @@ namespace Cardinal.Io
 
         public void Dispose()
         {
-            bool flag = _isConnected;
-
             // check if we are connected
-            if (flag)
+            if (_isConnected)
             {
                 // clean up if we had an issue disconnecting
-                flag = Disconnect();
-                if (!flag)
+                if (!Disconnect())
                 {
                     // stop the thread if it is still running
-                    flag = _serialRoutineThread.IsAlive;
-                    if (flag) _serialRoutineThread.Abort();
+                    if (_serialRoutineThread.IsAlive) _serialRoutineThread.Abort();
 
                     _sp.Dispose();
                 }

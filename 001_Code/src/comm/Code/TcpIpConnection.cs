@@ -149,7 +149,7 @@ namespace Cardinal.Io
         {
             try
             {
-                int res = _sock.EndSend(ar);
+                _sock.EndSend(ar);
             }
             catch (Exception)
             {
