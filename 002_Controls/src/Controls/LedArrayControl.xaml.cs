@@ -132,12 +132,12 @@ namespace Controls
             bool wasIn = false;
 
             for (var i = 0; i < 8; i++) {
-                var m_ptTopLeft = new Point((_ellipseArray[i].RenderedGeometry.Bounds.Left),(_ellipseArray[i].RenderedGeometry.Bounds.Top));
-                m_ptTopLeft = _ellipseArray[i].TranslatePoint(m_ptTopLeft, null);  // Translate to the root coordinate space
-                var m_ptBottomRight = new Point(_ellipseArray[i].RenderedGeometry.Bounds.Right, _ellipseArray[i].RenderedGeometry.Bounds.Bottom);
-                m_ptBottomRight = _ellipseArray[i].TranslatePoint(m_ptBottomRight, null);
+                var ptTopLeft = new Point(_ellipseArray[i].RenderedGeometry.Bounds.Left, _ellipseArray[i].RenderedGeometry.Bounds.Top);
+                ptTopLeft = _ellipseArray[i].TranslatePoint(ptTopLeft, null);  // Translate to the root coordinate space
+                var ptBottomRight = new Point(_ellipseArray[i].RenderedGeometry.Bounds.Right, _ellipseArray[i].RenderedGeometry.Bounds.Bottom);
+                ptBottomRight = _ellipseArray[i].TranslatePoint(ptBottomRight, null);
 
-                var uiRect = new Rect(m_ptTopLeft, m_ptBottomRight);
+                var uiRect = new Rect(ptTopLeft, ptBottomRight);
 
                 if (rcArea.IntersectsWith(uiRect))
                     {

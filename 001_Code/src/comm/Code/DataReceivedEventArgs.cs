@@ -4,14 +4,14 @@ namespace Cardinal.Io
 {
     public class DataReceivedEventArgs: EventArgs
     {
-        private Int32 _bytesToRead;
+        private Int32 _bytesRead;
         private byte[] _data;
         private string _cnxnName;
 
         // Encapsulate the data
         public Int32 BytesRead 
         {
-            get { return _bytesToRead; }
+            get { return _bytesRead; }
         }
 
         public byte[] ReceivedData 
@@ -26,20 +26,20 @@ namespace Cardinal.Io
 
         public DataReceivedEventArgs(byte[] byteData, int bytesRead)
         {
-            _bytesToRead = bytesRead;
+            _bytesRead = bytesRead;
             _data = new byte[bytesRead];
 
-            for (int i = 0; i < _bytesToRead; i++)
+            for (int i = 0; i < _bytesRead; i++)
             {
                 _data[i] = byteData[i];
             }
         }
 
         public DataReceivedEventArgs(byte[] byteData, int bytesRead, string name) {
-            _bytesToRead = bytesRead;
+            _bytesRead = bytesRead;
             _data = new byte[bytesRead];
 
-            for (int i = 0; i < _bytesToRead; i++) {
+            for (int i = 0; i < _bytesRead; i++) {
                 _data[i] = byteData[i];
             }
 
